@@ -68,10 +68,11 @@ internal class Ui : IDisposable
         foreach (Control x in c.Controls) { yield return x; foreach (Control y in Controls(x)) yield return y; }
     }
 
-    // Clicks the button of f; in a file dialog, a name is typed and a filter picked first.
+    // Clicks the button of f, without waiting for what the click opens; in a file dialog, a name is
+    // typed and a filter picked first.
     public static void Press(Form f, string button, string name = null, int filter = 1)
     {
-        f.Invoke(new Action(delegate
+        f.BeginInvoke(new Action(delegate
         {
             var all = Controls(f).ToList();
             if (name != null)
@@ -87,12 +88,12 @@ internal class Ui : IDisposable
 
     public void Dispose()
     {
-        if (!thread.Join(0))
-        {
-            Form main = Window(f => true);
-            main.Invoke(new Action(delegate { foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close(); }));
-            thread.Join();
-        }
+        // Closes every open window, again while the program still runs
+        while (!thread.Join(300))
+            Window(f => true).BeginInvoke(new Action(delegate
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close();
+            }));
         Console.SetOut(stdout);
     }
 }

@@ -183,7 +183,7 @@ namespace TeploBalansSetup
             }
             // Sizes are in 96-DPI units scaled by k. At 144 DPI, k = 1.5, so r = 51 and top = 138
             // pixels.
-            float k = DeviceDpi / 96f;
+            float k = e.Graphics.DpiX / 96f;
             float cx = Width / 2f;
             float r = 34f * k;
             float top = 92f * k;
