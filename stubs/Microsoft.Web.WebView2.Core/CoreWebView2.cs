@@ -1,13 +1,8 @@
 /*
  * Stands in for the WebView2 runtime (the Edge browser engine behind Microsoft.Web.WebView2.Core),
- * which these machines lack. It renders nothing: Navigate reads the mapped file only for its
- * <title>. What the page would receive from PostWebMessageAsJson is written to standard output, one
- * line a message. What a person would do inside the page is read from standard input, one action a
- * line, and raised on the UI thread:
- *   navigate URL        a link followed inside the page
- *   newwindow URL       a link that asks for a new window
- *   download NAME TEXT  the page downloads TEXT (the rest of the line) with the suggested name NAME
- *   menu ITEM ITEM...   a right-click with these menu items; the items left are printed as "menu: ..."
+ * which these machines lack; it renders nothing. What the page would receive is printed on standard
+ * output, one message a line; what a person does inside the page is read from standard input, one
+ * action a line (README): navigate URL, newwindow URL, download NAME TEXT, menu ITEM ITEM...
  */
 using System;
 using System.Collections.Generic;
