@@ -16,14 +16,15 @@ public class SetupTests
     {
         using (RegistryKey k = Registry.CurrentUser.OpenSubKey(key)) return k == null ? null : (string)k.GetValue("");
     }
-    private static string Field(Form w) { return Ui.Do(w, () => Ui.Controls(w).OfType<TextBox>().First().Text); }
+    // the folder field, read or set on the wizard's thread
+    private static TextBox Field(Form w) { return Ui.Controls(w).OfType<TextBox>().First(); }
 
     private static void Install()
     {
         using (var ui = Start())
         {
             Form w = Wizard();
-            Ui.Do(w, () => Ui.Controls(w).OfType<TextBox>().First().Text = Dir);
+            Ui.Do(w, () => Field(w).Text = Dir);
             Ui.Press(w, "Встановити");
             Ui.Wait(() => Ui.Do(w, () => Ui.Controls(w).OfType<Button>().Any(b => b.Text == "Готово")));
         }
@@ -48,7 +49,7 @@ public class SetupTests
         using (var ui = Start())
         {
             Form w = Wizard();
-            Assert.Equal(Dir, Field(w));
+            Assert.Equal(Dir, Ui.Do(w, () => Field(w).Text));
             Assert.Contains(Ui.Controls(w), c => c.Text.Contains("версію " + Product.Version));
         }
     }
@@ -60,7 +61,7 @@ public class SetupTests
         using (var ui = Start())
         {
             Form w = Wizard();
-            Ui.Do(w, () => Ui.Controls(w).OfType<TextBox>().First().Text = " ");
+            Ui.Do(w, () => Field(w).Text = " ");
             Ui.Press(w, "Встановити");
             Ui.Press(Ui.Dialog(Product.Name), "OK");
         }
