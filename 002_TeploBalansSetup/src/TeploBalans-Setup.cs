@@ -157,9 +157,10 @@ namespace TeploBalansSetup
             // the whole gradient after a resize.
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint
                      | ControlStyles.OptimizedDoubleBuffer, true);
-            // If the logo resource is absent, the banner still paints without it.
+            // If the logo resource is absent, the banner still paints without it. GDI+ needs a
+            // bitmap's stream open while it draws, so the logo is copied before the stream closes.
             using (Stream s = Product.Payload("logo.png"))
-                if (s != null) logo = new Bitmap(s);
+                if (s != null) using (Bitmap b = new Bitmap(s)) logo = new Bitmap(b);
         }
         protected override void Dispose(bool disposing)
         {
