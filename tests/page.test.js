@@ -6,7 +6,7 @@ const fs = require('node:fs');
 const path = require('node:path');
 const { JSDOM } = require('jsdom');
 
-const html = fs.readFileSync(path.join(__dirname, '../001_TeploBalans/src/TeploBalans.html'), 'utf8');
+const html = fs.readFileSync(path.join(__dirname, '../TeploBalans/src/TeploBalans.html'), 'utf8');
 
 function page() {
   const downloads = [];
