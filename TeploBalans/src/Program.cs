@@ -10,10 +10,8 @@
 using System;
 using System.Drawing;
 using System.IO;
-using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -289,11 +287,11 @@ namespace TeploBalans
         private string BoundsFile { get { return Path.Combine(dataDir, "window.txt"); } }
         private void LoadBounds()
         {
-            var bounds = Screen.PrimaryScreen.WorkingArea;
+            var area = Screen.PrimaryScreen.WorkingArea;
             // The default is a centred rectangle 7/8 the size of the primary working area. For
             // example, a 1920×1040 area at 0,0 gives X 120, Y 65, width 1680, height 910.
-            var rect = new Rectangle(bounds.X + bounds.Width / 16, bounds.Y + bounds.Height / 16,
-                                     bounds.Width * 7 / 8, bounds.Height * 7 / 8);
+            var rect = new Rectangle(area.X + area.Width / 16, area.Y + area.Height / 16,
+                                     area.Width * 7 / 8, area.Height * 7 / 8);
             bool max = false;
             try
             {

@@ -74,7 +74,7 @@ namespace TeploBalansSetup
         public static string StartLnk { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "ТеплоБаланс.lnk"); } }
         public static string DataDir { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TeploBalans"); } }
 
-        public static readonly string[] Files = { "TeploBalans.exe", "TeploBalans.html", "TeploBalans.ico",
+        public static readonly string[] Files = { Exe, "TeploBalans.html", "TeploBalans.ico",
             "Microsoft.Web.WebView2.Core.dll", "Microsoft.Web.WebView2.WinForms.dll", "WebView2Loader.dll" };
 
         public static Stream Payload(string name)
@@ -184,7 +184,7 @@ namespace TeploBalansSetup
             }
             // Sizes are in 96-DPI units scaled by k. At 144 DPI, k = 1.5, so r = 51 and top = 138
             // pixels.
-            float k = e.Graphics.DpiX / 96f;
+            float k = g.DpiX / 96f;
             float cx = Width / 2f;
             float r = 34f * k;
             float top = 92f * k;
